@@ -1,0 +1,6 @@
+namespace Renlerex.Halo.Client {
+	public enum RtspAuthentication {
+		Basic,
+		Digest,
+	}
+}
