@@ -213,12 +213,18 @@ namespace Renlerex.Halo.SetupTool.Data
 
         public Uri GetBaseUri(bool includeCredentials = false)
         {
-            // UriBuilder's default http scheme is used with the client's host and port.
+            // UriBuilder's default http scheme is used with the client's host and port, and with the
+            // logged-in credentials when they are asked for.
             var build = new UriBuilder
             {
                 Host = Client.Endpoint.Address.ToString(),
                 Port = Client.Endpoint.Port
             };
+            if (includeCredentials)
+            {
+                build.UserName = Client.Username;
+                build.Password = Client.Password;
+            }
             return build.Uri;
         }
         public Uri GetStreamUri(bool includeCredentials = false)
