@@ -94,6 +94,7 @@ namespace Renlerex.Tests
             await Assert.ThrowsAsync<HttpRequestException>(() => device.Connect("admin", "wrong"));
 
             await device.Connect("admin", "");
+            Assert.Equal(HaloUserRole.Admin, device.CurrentUser.Role);
             Assert.Equal(HaloUserRole.Admin, device.Users["admin"].Role);
             Assert.Equal(found.Endpoint.Address.ToString(), device.Net.IPAddress);
             Assert.Equal(RtspAuthentication.Digest, device.Authentication);
@@ -107,6 +108,17 @@ namespace Renlerex.Tests
         public async Task RebootNeedsTheKeyAndTheHealthCheckSeesTheDeviceGo()
         {
             var device = await Connected(1);
+            Assert.Equal(RtspAuthentication.Basic, device.Authentication);
+            await Task.Delay(5000);
+            var log = await device.GetLog("server");
+            await device.Connect("admin", "");
+            while (!(await device.GetLog("server")).Substring(log.Length).Contains("GET /api/config\n"))
+                await Task.Delay(100);
+            // The first login's health check, due 10 s after the second, must have ended with it.
+            log = await device.GetLog("server");
+            await Task.Delay(12000);
+            Assert.DoesNotContain("GET /api/config\n", (await device.GetLog("server")).Substring(log.Length));
+
             var lost = new TaskCompletionSource<bool>();
             device.ConnectionChanged += (s, e) => { if (e.Errored) lost.TrySetResult(true); };
             var e403 = await Assert.ThrowsAsync<HttpRequestException>(() => device.Reboot(false, "'wrong'"));

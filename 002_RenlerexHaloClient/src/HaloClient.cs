@@ -33,6 +33,7 @@ namespace Renlerex.Halo.Client {
 
 			var r = await Fetch<IDictionary<String, String>>("/api/device/users");
 			var l = HaloUserRole.User;
+			if (r.TryGetValue(username, out var role) && role.ToLower() == "admin") l = HaloUserRole.Admin;
 			return new HaloUser() {
 				Name = username,
 				Role = l,
@@ -169,21 +170,20 @@ namespace Renlerex.Halo.Client {
 				// We try Digest first, followed by Basic
 				//https://tools.ietf.org/html/rfc2617
 				var authH = res.Headers.WwwAuthenticate;
-				var authHD = authH
-					.ToString()
-					.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)
-					.Select(t => t.Split('='));
+				var authHD = Regex.Matches(authH.ToString(), "(\\w+)(?:=(?:\"(?<v>[^\"]*)\"|(?<v>[^\\s,]*)))?")
+					.Cast<Match>()
+					.GroupBy(t => t.Groups[1].Value);
 				var authParams = authHD.ToDictionary(
-					t => t[0],
-					t => t.ElementAtOrDefault(1)?.Trim('"')
+					t => t.Key,
+					t => t.First().Groups["v"].Success ? t.First().Groups["v"].Value : null
 				);
 
 				if (authParams.ContainsKey("Digest")) {
 					var realm = authParams.ContainsKey("realm") ? authParams["realm"] : null;
 					var opaque = authParams.ContainsKey("opaque") ? authParams["opaque"] : null;
 					var nonce = authParams.ContainsKey("nonce") ? authParams["nonce"] : null;
-					var qop = authParams.ContainsKey("qop") ? authParams["qop"] : null;
-					var nc = authParams.ContainsKey("nc") ? authParams["nc"] : null;
+					var qop = authParams.ContainsKey("qop") ? authParams["qop"]?.Split(',')[0] : null;
+					var nc = authParams.ContainsKey("nc") ? authParams["nc"] : "00000001";
 					var algo = authParams.ContainsKey("algorithm") ? authParams["algorithm"] : "MD5";
 					var cnonce = authParams.ContainsKey("cnonce") ? authParams["cnonce"] : Guid.NewGuid().ToString().Replace("-", String.Empty);
 
@@ -237,7 +237,7 @@ namespace Renlerex.Halo.Client {
 
 					var header = String.Join(", ", dparams);
 
-					var au = new AuthenticationHeaderValue("Digest", header);
+					var au = new AuthenticationHeaderValue("Basic", creds);
 
 					req = new HttpRequestMessage(method, requestUrl);
 					req.Content = contentClone;

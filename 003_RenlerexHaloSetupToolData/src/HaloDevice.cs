@@ -169,8 +169,9 @@ namespace Renlerex.Halo.SetupTool.Data
         private BackgroundWorker _bgHealthCheck;
         private async void _bgHealthCheck_DoWork(object sender, DoWorkEventArgs e)
         {
-            // The loop ends once Connected is false, which a failed fetch here or Dispose sets.
-            while (Connected && !e.Cancel)
+            // The loop ends once Connected is false, which a failed fetch here or Dispose sets, or
+            // once Dispose has cancelled its worker.
+            while (Connected && !((BackgroundWorker)sender).CancellationPending)
             {
                 try
                 {

@@ -20,11 +20,11 @@ namespace Renlerex.Halo.SetupTool.Data
         /// <summary>
         /// Throws if no device has this MAC.
         /// </summary>
-        public HaloDevice this[string mac] => _scannedDevices[mac?.ToUpper()];
+        public HaloDevice this[string mac] { get { lock (_lock) return _scannedDevices[mac?.ToUpper()]; } }
         /// <summary>
         /// Returns a copy, so callers can enumerate while scanner threads keep adding.
         /// </summary>
-        public IEnumerable<HaloDevice> ScannedDevices => _scannedDevices.Values.ToArray();
+        public IEnumerable<HaloDevice> ScannedDevices { get { lock (_lock) return _scannedDevices.Values.ToArray(); } }
         public bool IsScanning {
 
             get => _isScanning;
@@ -45,7 +45,7 @@ namespace Renlerex.Halo.SetupTool.Data
                 return;
             if (clearDevices)
             {
-                _scannedDevices.Clear();
+                lock (_lock) _scannedDevices.Clear();
                 Notify("ScannedDevices");
             }
             _scanner = new HaloDeviceScanner();
@@ -85,7 +85,7 @@ namespace Renlerex.Halo.SetupTool.Data
         public bool Contains(string macAddress)
         {
             macAddress = macAddress?.ToUpper();
-            return _scannedDevices.ContainsKey(macAddress);
+            lock (_lock) return _scannedDevices.ContainsKey(macAddress);
         }
     }
 }

@@ -1,8 +1,10 @@
 /*
  * Stand-in for the networked camera/media device that HaloClient and HaloDevice talk to; the real
  * device can't be had here. It serves the device's HTTP API on one address and port behind Digest
- * authentication, advertises itself by mDNS as _ipv-media._tcp, and keeps its settings in memory.
- * Usage: HaloDevice ADDRESS PORT INSTANCE-NAME
+ * and Basic authentication (only Basic when started with "basic"), advertises itself by mDNS as
+ * _ipv-media._tcp, and keeps its settings in memory. Each authorized request is added to its server
+ * log.
+ * Usage: HaloDevice ADDRESS PORT INSTANCE-NAME [basic]
  */
 using Makaretu.Dns;
 using System;
@@ -21,8 +23,9 @@ namespace HaloDeviceStandIn
 {
     public static class Program
     {
-        const string Realm = "halo";
-        static readonly string Nonce = Guid.NewGuid().ToString("N");
+        const string Realm = "Halo device";
+        static readonly string Nonce = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
+        static bool _digest;
         static readonly string Key = Guid.NewGuid().ToString("N");
 
         static readonly Dictionary<string, string[]> Users = new Dictionary<string, string[]>();
@@ -45,6 +48,7 @@ namespace HaloDeviceStandIn
         {
             _address = IPAddress.Parse(args[0]);
             _port = int.Parse(args[1]);
+            _digest = args.ElementAtOrDefault(3) != "basic";
             var nic = NetworkInterface.GetAllNetworkInterfaces()
                 .First(n => n.GetIPProperties().UnicastAddresses.Any(a => a.Address.Equals(_address)));
             // The admin's first password is the interface's MAC as 12 uppercase hex digits.
@@ -106,11 +110,17 @@ namespace HaloDeviceStandIn
                 req.InputStream.CopyTo(data);
                 if (!Authorized(req))
                 {
-                    res.AddHeader("WWW-Authenticate", $"Digest realm=\"{Realm}\", nonce=\"{Nonce}\", qop=\"auth\"");
+                    if (_digest)
+                        res.AppendHeader("WWW-Authenticate", $"Digest realm=\"{Realm}\", nonce=\"{Nonce}\", qop=\"auth\"");
+                    res.AppendHeader("WWW-Authenticate", $"Basic realm=\"{Realm}\"");
                     status = 401;
                     body = "Unauthorized";
                 }
-                else (status, body) = Answer(req.HttpMethod, req.Url.AbsolutePath.TrimEnd('/'), req.QueryString, data.ToArray());
+                else
+                {
+                    Logs["server"] += $"{req.HttpMethod} {req.RawUrl}\n";
+                    (status, body) = Answer(req.HttpMethod, req.Url.AbsolutePath.TrimEnd('/'), req.QueryString, data.ToArray());
+                }
             }
             res.StatusCode = status;
             var bytes = Encoding.UTF8.GetBytes(body);
@@ -120,19 +130,25 @@ namespace HaloDeviceStandIn
         }
 
         /// <summary>
-        /// Checks a Digest Authorization for this exact method and uri:
-        /// response = MD5(HA1:nonce:nc:cnonce:qop:HA2), with the values the client sent.
+        /// Checks a Basic Authorization, or a Digest one for this exact method and uri:
+        /// response = MD5(HA1:nonce:nc:cnonce:qop:HA2), with the values the client sent and nc eight
+        /// hex digits.
         /// </summary>
         static bool Authorized(HttpListenerRequest req)
         {
             var header = req.Headers["Authorization"];
-            if (header == null || !header.StartsWith("Digest ")) return false;
+            if (header != null && header.StartsWith("Basic "))
+            {
+                var pair = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6))).Split(':', 2);
+                return Users.TryGetValue(pair[0], out var basicUser) && pair.Length == 2 && pair[1] == basicUser[1];
+            }
+            if (!_digest || header == null || !header.StartsWith("Digest ")) return false;
             var p = Regex.Matches(header.Substring(7), "(\\w+)=(?:\"([^\"]*)\"|([^,\\s]*))")
                 .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
             string V(string k) => p.TryGetValue(k, out var v) ? v : "";
             if (!Users.TryGetValue(V("username"), out var user) || V("realm") != Realm || V("nonce") != Nonce)
                 return false;
-            if (Uri.UnescapeDataString(V("uri")) != Uri.UnescapeDataString(req.RawUrl))
+            if (Uri.UnescapeDataString(V("uri")) != Uri.UnescapeDataString(req.RawUrl) || !Regex.IsMatch(V("nc"), "^[0-9a-fA-F]{8}$"))
                 return false;
             var ha1 = Md5($"{V("username")}:{Realm}:{user[1]}");
             var ha2 = Md5($"{req.HttpMethod}:{V("uri")}");
