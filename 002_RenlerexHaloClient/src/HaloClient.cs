@@ -226,17 +226,6 @@ namespace Renlerex.Halo.Client {
 				else {
 					var creds = Convert.ToBase64String(utf8.GetBytes(Username + ":" + Password));
 
-					var realm = authParams.ContainsKey("realm") ? authParams["realm"] : null;
-					var opaque = authParams.ContainsKey("opaque") ? authParams["opaque"] : null;
-
-					var dparams = new[] {
-						creds,
-						"realm=" + Convert.ToString(realm),
-						"opaque=" + Convert.ToString(opaque),
-					};
-
-					var header = String.Join(", ", dparams);
-
 					var au = new AuthenticationHeaderValue("Basic", creds);
 
 					req = new HttpRequestMessage(method, requestUrl);
