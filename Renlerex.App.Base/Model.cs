@@ -24,13 +24,13 @@ namespace Renlerex.App.Base
     public class LogEventArgs: MessageEventArgs
     {
 
-        public LogEventPriority Priotirity { get; }
+        public LogEventPriority Priority { get; }
         public DateTime When { get; }
         public LogEventArgs(object source, string message, LogEventPriority priority = LogEventPriority.Standard) : base(source, message)
         {
             // Stamped with local time at the moment the arguments are built.
             When = DateTime.Now;
-            Priotirity = priority;
+            Priority = priority;
         }
     }
 

@@ -51,7 +51,7 @@ namespace Renlerex.Tests
             finally { ModelBase.LogMessage -= h; }
             Assert.Equal(new[] { "text", "42", "", "ctx: boom" }, heard.ConvertAll(e => e.Message));
             Assert.Equal(new object[] { a, b, a, b }, heard.ConvertAll(e => e.Source));
-            Assert.All(heard, e => Assert.Equal(LogEventPriority.Standard, e.Priotirity));
+            Assert.All(heard, e => Assert.Equal(LogEventPriority.Standard, e.Priority));
             Assert.All(heard, e => Assert.True((DateTime.Now - e.When).TotalSeconds < 5));
         }
 
