@@ -40,11 +40,11 @@ namespace Renlerex.Halo.SetupTool.Data
         /// <summary>
         /// Set by the scanner to the advertised service name.
         /// </summary>
-        private string _Id;
+        private string _name;
         public string Name
         {
-            get => _Id;
-            set => SetNotify(ref _Id, value);
+            get => _name;
+            set => SetNotify(ref _name, value);
         }
 
         private string _mac;
@@ -116,7 +116,7 @@ namespace Renlerex.Halo.SetupTool.Data
         /// Uppercases Mac and keeps only A–F and digits, for example "00-1a-2b-3c-4d-5e" becomes
         /// "001A2B3C4D5E"; a null Mac gives null.
         /// </summary>
-        private string _GetDefault()
+        private string _GetDefaultPassword()
         {
             var mac = Mac;
             if (null != mac)
@@ -134,7 +134,7 @@ namespace Renlerex.Halo.SetupTool.Data
                     Dispose();
 
                 if (string.IsNullOrEmpty(pass))
-                    pass = _GetDefault();
+                    pass = _GetDefaultPassword();
 
                 await _ConnectInternal(user, pass);
                 ConnectionChanged?.Invoke(this, new ConnectionChangedEventArgs(true));
