@@ -131,7 +131,7 @@ namespace Renlerex.Halo.Client {
 		}
 
 		public async Task<String> Fetch(String requestUrl, HttpMethod method = null, HttpContent content = null) {
-			var res = await __FetchInternal(requestUrl, method ?? HttpMethod.Get, content);
+			var res = await FetchInternal(requestUrl, method ?? HttpMethod.Get, content);
 
 			if (res.IsSuccessStatusCode) return await res.Content.ReadAsStringAsync();
 
@@ -147,18 +147,16 @@ namespace Renlerex.Halo.Client {
 			return JsonConvert.DeserializeAnonymousType<T>(await Fetch(requestUrl, method, content), template);
 		}
 
-		private async Task<HttpResponseMessage> __FetchInternal(String requestUrl, HttpMethod method = null, HttpContent content = null) {
+		private async Task<HttpResponseMessage> FetchInternal(String requestUrl, HttpMethod method = null, HttpContent content = null) {
 			// Normalize the requestUrl
 			requestUrl = "/" + requestUrl.Trim('/');
 
 			// We need to clone the content so we can do a multi-step fetch
 			HttpContent contentClone = null;
 			if (content != null) {
-				var str = await content.ReadAsByteArrayAsync();
-				contentClone = new ByteArrayContent(str);
+				var bytes = await content.ReadAsByteArrayAsync();
+				contentClone = new ByteArrayContent(bytes);
 			}
-
-			var utf8 = Encoding.UTF8;
 
 			var req = new HttpRequestMessage(method, requestUrl);
 			req.Content = content;
@@ -224,7 +222,7 @@ namespace Renlerex.Halo.Client {
 					}
 				}
 				else {
-					var creds = Convert.ToBase64String(utf8.GetBytes(Username + ":" + Password));
+					var creds = Convert.ToBase64String(Encoding.UTF8.GetBytes(Username + ":" + Password));
 
 					var au = new AuthenticationHeaderValue("Basic", creds);
 
