@@ -180,8 +180,12 @@ namespace Renlerex.Halo.SetupTool.Data
                 }
                 catch (Exception ex)
                 {
-                    // Any fetch error is treated as a lost connection and ends the loop on its
-                    // next check.
+                    // A fetch that fails after Dispose cancelled this worker, as one in flight does
+                    // once Dispose drops the credentials, belongs to the ended session and must not
+                    // end a new one. Any other fetch error is treated as a lost connection and ends
+                    // the loop on its next check.
+                    if (((BackgroundWorker)sender).CancellationPending)
+                        break;
                     Connected = false;
                     ConnectionChanged?.Invoke(this, new ConnectionChangedEventArgs(ex));
                 }
