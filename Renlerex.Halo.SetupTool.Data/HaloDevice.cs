@@ -176,7 +176,7 @@ namespace Renlerex.Halo.SetupTool.Data
                 try
                 {
                     await Client.Fetch("/api/config/");
-                    System.Threading.Thread.Sleep(15 * 1000);
+                    await Task.Delay(15 * 1000);
                 }
                 catch (Exception ex)
                 {
