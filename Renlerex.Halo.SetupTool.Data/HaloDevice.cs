@@ -171,7 +171,8 @@ namespace Renlerex.Halo.SetupTool.Data
         {
             // The loop ends once Connected is false, which a failed fetch here or Dispose sets, or
             // once Dispose has cancelled its worker.
-            while (Connected && !((BackgroundWorker)sender).CancellationPending)
+            var worker = (BackgroundWorker)sender;
+            while (Connected && !worker.CancellationPending)
             {
                 try
                 {
@@ -184,7 +185,7 @@ namespace Renlerex.Halo.SetupTool.Data
                     // once Dispose drops the credentials, belongs to the ended session and must not
                     // end a new one. Any other fetch error is treated as a lost connection and ends
                     // the loop on its next check.
-                    if (((BackgroundWorker)sender).CancellationPending)
+                    if (worker.CancellationPending)
                         break;
                     Connected = false;
                     ConnectionChanged?.Invoke(this, new ConnectionChangedEventArgs(ex));
