@@ -31,9 +31,7 @@ namespace Renlerex.Halo.Client {
 			Username = username;
 			Password = password;
 
-			var r = await Fetch<IDictionary<String, String>>("/api/device/users");
-			var l = HaloUserRole.User;
-			if (r.TryGetValue(username, out var role) && role.ToLower() == "admin") l = HaloUserRole.Admin;
+			var l = (await GetUsers()).FirstOrDefault(u => u.Name == username)?.Role ?? HaloUserRole.User;
 			return new HaloUser() {
 				Name = username,
 				Role = l,
